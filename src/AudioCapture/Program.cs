@@ -15,10 +15,11 @@ namespace AudioCapture
             // Usage is printed to standard output, so in output mode it precedes the audio data on
             // the same stream.
             Console.WriteLine(options.GetUsage());
-            if (!Parser.Default.ParseArguments(args, options))
+            if (!(Parser.Default.ParseArguments<Options>(args) is Parsed<Options> parsed))
             {
                 return;
             }
+            options = parsed.Value;
             if (options.Exit)
             {
                 return;
