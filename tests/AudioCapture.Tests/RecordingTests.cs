@@ -1,0 +1,208 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using NAudio.Wave;
+using Xunit;
+
+// Console, the working directory and the stand-ins' variables are process-wide.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AudioCapture.Tests
+{
+    /// <summary>
+    /// Runs the program as a user does, in a temporary working directory, with the device stand-ins
+    /// playing half a second of constant samples: 0.25 from the microphone, 0.5 from the speakers.
+    /// </summary>
+    public class RecordingTests : IDisposable
+    {
+        private const float Mic = 0.25f, Speakers = 0.5f;
+        private readonly string directory = Directory.CreateTempSubdirectory().FullName;
+        private readonly string previousDirectory = Directory.GetCurrentDirectory();
+        private readonly Keys keys = new Keys();
+
+        public RecordingTests()
+        {
+            Directory.SetCurrentDirectory(directory);
+            Console.SetIn(keys);
+            Environment.SetEnvironmentVariable("STUB_MICROPHONE", WriteWav("mic.in", new WaveFormat(48000, 16, 2), 0.5, Mic, Mic));
+            Environment.SetEnvironmentVariable("STUB_SPEAKERS", WriteWav("speakers.in", WaveFormat.CreateIeeeFloatWaveFormat(44100, 2), 0.5, Speakers, Speakers));
+        }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(previousDirectory);
+            Directory.Delete(directory, true);
+        }
+
+        [Fact]
+        public void StartPrintsUsageAndExitOrBadOptionEndsWithoutRecording()
+        {
+            var output = new StringWriter();
+            var standardOutput = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Assert.True(Run("-e").Wait(5000));
+            }
+            finally
+            {
+                Console.SetOut(standardOutput);
+            }
+            Assert.Contains("--microphone", output.ToString());
+            Assert.Contains("--speakers", output.ToString());
+
+            Assert.True(Run("-m", "-s", "--no-such-option").Wait(5000));
+            Assert.Empty(Directory.GetFiles(directory, "M*.wav"));
+        }
+
+        [Fact]
+        public void RecordsMicrophoneSpeakersAndMixToFiles()
+        {
+            var main = Run("-m", "-s");
+            Thread.Sleep(1000);
+            keys.Press();
+            Assert.True(main.Wait(5000));
+
+            var mic = Read("Mic.wav", out var micFormat);
+            Assert.Equal(new WaveFormat(48000, 16, 2), micFormat);
+            Assert.All(mic, sample => Assert.Equal(Mic, sample, 0.001f));
+            var speakers = Read("Speakers.wav", out var speakersFormat);
+            Assert.Equal(WaveFormat.CreateIeeeFloatWaveFormat(44100, 2), speakersFormat);
+            Assert.All(speakers, sample => Assert.Equal(Speakers, sample));
+            var mix = Read("Mix.wav", out var mixFormat);
+            Assert.Equal(WaveFormat.CreateIeeeFloatWaveFormat(48000, 2), mixFormat);
+            AssertBody(Mic + Speakers, mix);
+        }
+
+        [Fact]
+        public void StreamsMixToStandardOutputOnlyOnceReady()
+        {
+            var stream = new MemoryStream();
+            var capture = new AudioCapture { Stream = stream, SampleRate = 48000, Bits = 16, Channels = 2, RecordMicrophone = true, RecordSpeakers = true };
+            var recording = Task.Run(capture.StartRecording);
+            Thread.Sleep(300);
+            Assert.Equal(0, stream.Length);
+            capture.IsReady = true;
+            Thread.Sleep(700);
+            capture.IsRecording = false;
+            Assert.True(recording.Wait(5000));
+            AssertBody(Mic + Speakers, Floats(stream.ToArray()));
+        }
+
+        [Fact]
+        public void StreamsMixToTcpPortOnceReadyAndClosesOnSecondKey()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var main = Run("-p", ((IPEndPoint)listener.LocalEndpoint).Port.ToString(), "-m", "-s");
+            using var client = listener.AcceptTcpClient();
+            listener.Stop();
+            keys.Press();
+            Thread.Sleep(1000);
+            keys.Press();
+            var received = new MemoryStream();
+            client.GetStream().ReadTimeout = 5000;
+            client.GetStream().CopyTo(received);
+            Assert.True(main.Wait(5000));
+            AssertBody(Mic + Speakers, Floats(received.ToArray()));
+        }
+
+        [Fact]
+        public void WithoutMicrophoneDeviceMixesSpeakersAlone()
+        {
+            Environment.SetEnvironmentVariable("STUB_MICROPHONE", null);
+            var main = Run("-m", "-s");
+            Thread.Sleep(1000);
+            keys.Press();
+            Assert.True(main.Wait(5000));
+            Assert.False(File.Exists("Mic.wav"));
+            AssertBody(Speakers, Read("Mix.wav", out _));
+        }
+
+        [Fact]
+        public void MicrophoneAloneIsMixed()
+        {
+            var main = Run("-m");
+            Thread.Sleep(1000);
+            keys.Press();
+            Assert.True(main.Wait(5000));
+            AssertBody(Mic, Read("Mix.wav", out _));
+        }
+
+        [Fact]
+        public void NothingToRecordReturnsAtOnceWritingNothing()
+        {
+            Assert.True(Run().Wait(5000));
+            keys.Press();
+            Thread.Sleep(100);
+            Assert.Empty(Directory.GetFiles(directory, "*.wav"));
+        }
+
+        private static Task Run(params string[] args)
+        {
+            return Task.Run(() => Program.Main(args));
+        }
+
+        private string WriteWav(string name, WaveFormat format, double seconds, params float[] frame)
+        {
+            var path = Path.Combine(directory, name);
+            using var writer = new WaveFileWriter(path, format);
+            for (var i = 0; i < format.SampleRate * seconds; i++)
+            {
+                foreach (var sample in frame)
+                {
+                    writer.WriteSample(sample);
+                }
+            }
+            return path;
+        }
+
+        private static float[] Read(string path, out WaveFormat format)
+        {
+            using var reader = new WaveFileReader(path);
+            format = reader.WaveFormat;
+            var samples = new float[reader.SampleCount * format.Channels];
+            Assert.Equal(samples.Length, reader.ToSampleProvider().Read(samples, 0, samples.Length));
+            return samples;
+        }
+
+        private static float[] Floats(byte[] bytes)
+        {
+            var samples = new float[bytes.Length / 4];
+            System.Buffer.BlockCopy(bytes, 0, samples, 0, samples.Length * 4);
+            return samples;
+        }
+
+        /// <summary>
+        /// The speakers' resampler and the start of each side may shift a few frames at the ends.
+        /// </summary>
+        private static void AssertBody(float expected, float[] mix)
+        {
+            Assert.True(mix.Length > 9600, $"only {mix.Length} samples");
+            Assert.All(mix.Skip(mix.Length / 4).Take(mix.Length / 2), sample => Assert.Equal(expected, sample, 0.001f));
+        }
+
+        /// <summary>
+        /// Console input whose Read returns a key press only when the test presses it.
+        /// </summary>
+        private class Keys : TextReader
+        {
+            private readonly SemaphoreSlim presses = new SemaphoreSlim(0);
+
+            public void Press()
+            {
+                presses.Release();
+            }
+
+            public override int Read()
+            {
+                presses.Wait(TimeSpan.FromSeconds(20));
+                return '\n';
+            }
+        }
+    }
+}
