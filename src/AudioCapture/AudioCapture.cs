@@ -226,10 +226,12 @@ namespace AudioCapture
                 try
                 {
                     // The microphone is opened at the output rate and channels with the requested
-                    // bit depth.
+                    // bit depth: IEEE float for 32, which Wave32To16Provider takes, else PCM.
                     MicWaveIn = new WaveInEvent
                     {
-                        WaveFormat = new WaveFormat(OutFormat.SampleRate, Bits, OutFormat.Channels)
+                        WaveFormat = Bits == 32
+                            ? WaveFormat.CreateIeeeFloatWaveFormat(OutFormat.SampleRate, OutFormat.Channels)
+                            : new WaveFormat(OutFormat.SampleRate, Bits, OutFormat.Channels)
                     };
                     MicWaveIn.DataAvailable += captureMic_DataAvailable;
                     MicWaveIn.StartRecording();
@@ -324,8 +326,9 @@ namespace AudioCapture
         private void Resample(IWaveProvider resampler, BufferedWaveProvider provider, bool isMic)
         {
             // Sizes the read from the buffered duration, so it covers what is queued converted to
-            // the resampler's byte rate.
+            // the resampler's byte rate, in whole frames.
             var size = (int)(provider.BufferedDuration.TotalSeconds * resampler.WaveFormat.AverageBytesPerSecond);
+            size -= size % resampler.WaveFormat.BlockAlign;
             var buffer = new byte[size];
             var bytesRead = resampler.Read(buffer, 0, buffer.Length);
             if (bytesRead > 0)

@@ -72,12 +72,11 @@ namespace NAudio.Wave
                     Debug.WriteLine("HUE HUE");
                     int numSourceBytes = numBytes;
                     sourceBuffer = BufferHelpers.Ensure(sourceBuffer, numSourceBytes);
-                    int sourceSamples = sourceProvider.Read(sourceBuffer, offset, numSourceBytes);
+                    int sourceSamples = sourceProvider.Read(sourceBuffer, offset, numSourceBytes) / 4;
                     Debug.WriteLine("HUE HUE " + sourceSamples);
                     var sourceProviderBuffer = new WaveBuffer(sourceBuffer);
                     var destinationProviderBuffer = new WaveBuffer(destBuffer);
-                    // Treats the source's return value as the number of 32-bit samples and writes
-                    // that many floats.
+                    // Writes one float for each 32-bit sample read.
                     bytesWritten = sourceSamples;
                     int destOffset = offset;
 
@@ -95,7 +94,7 @@ namespace NAudio.Wave
                         floatBuffer[destOffset++] = sample32 * volume;
                     }
                 }
-                return bytesWritten * 2;
+                return bytesWritten * 4;
             }
         }
 
