@@ -136,10 +136,61 @@ namespace AudioCapture.Tests
         [Fact]
         public void NothingToRecordReturnsAtOnceWritingNothing()
         {
-            Assert.True(Run().Wait(5000));
-            keys.Press();
-            Thread.Sleep(100);
+            var capture = new AudioCapture { MicPath = "Mic.wav", SpeakersPath = "Speakers.wav", MixPath = "Mix.wav", IsReady = true };
+            Assert.True(Task.Run(capture.StartRecording).Wait(5000));
             Assert.Empty(Directory.GetFiles(directory, "*.wav"));
+        }
+
+        [Fact]
+        public void ResamplesSpeakersToTheMixRate()
+        {
+            var main = Run("-s", "-r", "48000");
+            Thread.Sleep(1000);
+            keys.Press();
+            Assert.True(main.Wait(5000));
+            // Audio that arrives before the recording has started is dropped, so the mix is
+            // measured against what Speakers.wav got.
+            var speakers = Read("Speakers.wav", out _).Length / 2;
+            Assert.InRange(Read("Mix.wav", out _).Length / 2, speakers * 480 / 441 - 100, speakers * 480 / 441 + 100);
+        }
+
+        [Fact]
+        public void DropsSpeakerChannelsAboveTheMixChannels()
+        {
+            Environment.SetEnvironmentVariable("STUB_SPEAKERS", WriteWav("speakers.in", WaveFormat.CreateIeeeFloatWaveFormat(44100, 4), 0.5, 0.1f, 0.2f, 0.3f, 0.4f));
+            var main = Run("-s", "-c", "2");
+            Thread.Sleep(1000);
+            keys.Press();
+            Assert.True(main.Wait(5000));
+            var mix = Read("Mix.wav", out _);
+            AssertBody(0.1f, mix.Where((_, i) => i % 2 == 0).ToArray());
+            AssertBody(0.2f, mix.Where((_, i) => i % 2 == 1).ToArray());
+        }
+
+        [Fact]
+        public void MixesA32BitFloatMicrophone()
+        {
+            Environment.SetEnvironmentVariable("STUB_MICROPHONE", WriteWav("mic.in", WaveFormat.CreateIeeeFloatWaveFormat(48000, 2), 1.5, Mic, Mic));
+            Environment.SetEnvironmentVariable("STUB_SPEAKERS", WriteWav("speakers.in", WaveFormat.CreateIeeeFloatWaveFormat(48000, 2), 1.5, Speakers, Speakers));
+            var main = Run("-m", "-s", "-b", "32");
+            Thread.Sleep(2000);
+            keys.Press();
+            Assert.True(main.Wait(5000));
+            AssertBody(Mic + Speakers, Read("Mix.wav", out _));
+        }
+
+        [Fact]
+        public void MovesUpASilentMicrophoneOnceSpeakersLeadBySecond()
+        {
+            Environment.SetEnvironmentVariable("STUB_MICROPHONE", WriteWav("mic.in", new WaveFormat(48000, 16, 2), 0));
+            Environment.SetEnvironmentVariable("STUB_SPEAKERS", WriteWav("speakers.in", WaveFormat.CreateIeeeFloatWaveFormat(44100, 2), 2, Speakers, Speakers));
+            var stream = new MemoryStream();
+            var capture = new AudioCapture { Stream = stream, IsReady = true, SampleRate = 48000, Bits = 16, Channels = 2, RecordMicrophone = true, RecordSpeakers = true };
+            var recording = Task.Run(capture.StartRecording);
+            var writtenWhileRecording = SpinWait.SpinUntil(() => stream.Length > 0, 1900);
+            capture.IsRecording = false;
+            Assert.True(recording.Wait(5000));
+            Assert.True(writtenWhileRecording);
         }
 
         private static Task Run(params string[] args)
