@@ -62,10 +62,7 @@ namespace AudioCapture.Tests
         [Fact]
         public void RecordsMicrophoneSpeakersAndMixToFiles()
         {
-            var main = Run("-m", "-s");
-            Thread.Sleep(1000);
-            keys.Press();
-            Assert.True(main.Wait(5000));
+            Record(1000, "-m", "-s");
 
             var mic = Read("Mic.wav", out var micFormat);
             Assert.Equal(new WaveFormat(48000, 16, 2), micFormat);
@@ -115,10 +112,7 @@ namespace AudioCapture.Tests
         public void WithoutMicrophoneDeviceMixesSpeakersAlone()
         {
             Environment.SetEnvironmentVariable("STUB_MICROPHONE", null);
-            var main = Run("-m", "-s");
-            Thread.Sleep(1000);
-            keys.Press();
-            Assert.True(main.Wait(5000));
+            Record(1000, "-m", "-s");
             Assert.False(File.Exists("Mic.wav"));
             AssertBody(Speakers, Read("Mix.wav", out _));
         }
@@ -126,10 +120,7 @@ namespace AudioCapture.Tests
         [Fact]
         public void MicrophoneAloneIsMixed()
         {
-            var main = Run("-m");
-            Thread.Sleep(1000);
-            keys.Press();
-            Assert.True(main.Wait(5000));
+            Record(1000, "-m");
             AssertBody(Mic, Read("Mix.wav", out _));
         }
 
@@ -144,10 +135,7 @@ namespace AudioCapture.Tests
         [Fact]
         public void ResamplesSpeakersToTheMixRate()
         {
-            var main = Run("-s", "-r", "48000");
-            Thread.Sleep(1000);
-            keys.Press();
-            Assert.True(main.Wait(5000));
+            Record(1000, "-s", "-r", "48000");
             // Audio that arrives before the recording has started is dropped, so the mix is
             // measured against what Speakers.wav got.
             var speakers = Read("Speakers.wav", out _).Length / 2;
@@ -158,10 +146,7 @@ namespace AudioCapture.Tests
         public void DropsSpeakerChannelsAboveTheMixChannels()
         {
             Environment.SetEnvironmentVariable("STUB_SPEAKERS", WriteWav("speakers.in", WaveFormat.CreateIeeeFloatWaveFormat(44100, 4), 0.5, 0.1f, 0.2f, 0.3f, 0.4f));
-            var main = Run("-s", "-c", "2");
-            Thread.Sleep(1000);
-            keys.Press();
-            Assert.True(main.Wait(5000));
+            Record(1000, "-s", "-c", "2");
             var mix = Read("Mix.wav", out _);
             AssertBody(0.1f, mix.Where((_, i) => i % 2 == 0).ToArray());
             AssertBody(0.2f, mix.Where((_, i) => i % 2 == 1).ToArray());
@@ -170,12 +155,11 @@ namespace AudioCapture.Tests
         [Fact]
         public void MixesA32BitFloatMicrophone()
         {
+            // Long enough for reads of part frames to show; speakers at the mix rate keep the
+            // frames that the resampler inserts out of the body.
             Environment.SetEnvironmentVariable("STUB_MICROPHONE", WriteWav("mic.in", WaveFormat.CreateIeeeFloatWaveFormat(48000, 2), 1.5, Mic, Mic));
             Environment.SetEnvironmentVariable("STUB_SPEAKERS", WriteWav("speakers.in", WaveFormat.CreateIeeeFloatWaveFormat(48000, 2), 1.5, Speakers, Speakers));
-            var main = Run("-m", "-s", "-b", "32");
-            Thread.Sleep(2000);
-            keys.Press();
-            Assert.True(main.Wait(5000));
+            Record(2000, "-m", "-s", "-b", "32");
             AssertBody(Mic + Speakers, Read("Mix.wav", out _));
         }
 
@@ -191,6 +175,17 @@ namespace AudioCapture.Tests
             capture.IsRecording = false;
             Assert.True(recording.Wait(5000));
             Assert.True(writtenWhileRecording);
+        }
+
+        /// <summary>
+        /// Runs the program in file mode and presses a key once the inputs have played.
+        /// </summary>
+        private void Record(int milliseconds, params string[] args)
+        {
+            var main = Run(args);
+            Thread.Sleep(milliseconds);
+            keys.Press();
+            Assert.True(main.Wait(5000));
         }
 
         private static Task Run(params string[] args)
