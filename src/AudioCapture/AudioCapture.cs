@@ -441,7 +441,14 @@ namespace AudioCapture
 
             if (Stream != null)
             {
-                Stream.Write(Buffer, 0, toWrite);
+                try
+                {
+                    Stream.Write(Buffer, 0, toWrite);
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine(e.Message + " " + e.StackTrace);
+                }
                 Stream.Close();
             }
             MixFileWriter?.Dispose();

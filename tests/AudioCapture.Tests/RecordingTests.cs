@@ -91,6 +91,15 @@ namespace AudioCapture.Tests
         }
 
         [Fact]
+        public void StopsAndReturnsAfterAStreamWriteFails()
+        {
+            var stream = new MemoryStream();
+            stream.Close();
+            var capture = new AudioCapture { Stream = stream, IsReady = true, SampleRate = 48000, Bits = 16, Channels = 2, RecordMicrophone = true, RecordSpeakers = true };
+            Assert.True(Task.Run(capture.StartRecording).Wait(5000));
+        }
+
+        [Fact]
         public void StreamsMixToTcpPortOnceReadyAndClosesOnSecondKey()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
