@@ -12,9 +12,9 @@ namespace AudioCapture
         public static void Main(string[] args)
         {
             var options = new Options();
-            // Usage is printed to standard output, so in output mode it precedes the audio data on
-            // the same stream.
-            Console.WriteLine(options.GetUsage());
+            // Usage is printed to standard error, so in output mode standard output holds only the
+            // audio data.
+            Console.Error.WriteLine(options.GetUsage());
             if (!(Parser.Default.ParseArguments<Options>(args) is Parsed<Options> parsed))
             {
                 return;

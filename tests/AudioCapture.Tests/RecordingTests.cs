@@ -39,11 +39,14 @@ namespace AudioCapture.Tests
         }
 
         [Fact]
-        public void StartPrintsUsageAndExitOrBadOptionEndsWithoutRecording()
+        public void StartPrintsUsageOnStandardErrorAndExitOrBadOptionEndsWithoutRecording()
         {
             var output = new StringWriter();
+            var error = new StringWriter();
             var standardOutput = Console.Out;
+            var standardError = Console.Error;
             Console.SetOut(output);
+            Console.SetError(error);
             try
             {
                 Assert.True(Run("-e").Wait(5000));
@@ -51,9 +54,11 @@ namespace AudioCapture.Tests
             finally
             {
                 Console.SetOut(standardOutput);
+                Console.SetError(standardError);
             }
-            Assert.Contains("--microphone", output.ToString());
-            Assert.Contains("--speakers", output.ToString());
+            Assert.Empty(output.ToString());
+            Assert.Contains("--microphone", error.ToString());
+            Assert.Contains("--speakers", error.ToString());
 
             Assert.True(Run("-m", "-s", "--no-such-option").Wait(5000));
             Assert.Empty(Directory.GetFiles(directory, "M*.wav"));
