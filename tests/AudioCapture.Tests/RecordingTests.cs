@@ -166,14 +166,16 @@ namespace AudioCapture.Tests
             AssertBody(0.2f, mix.Where((_, i) => i % 2 == 1).ToArray());
         }
 
-        [Fact]
-        public void MixesA32BitFloatMicrophone()
+        [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void MixesA32BitFloatMicrophone(int channels)
         {
             // Long enough for reads of part frames to show; speakers at the mix rate keep the
             // frames that the resampler inserts out of the body.
-            Environment.SetEnvironmentVariable("STUB_MICROPHONE", WriteWav("mic.in", WaveFormat.CreateIeeeFloatWaveFormat(48000, 2), 1.5, Mic, Mic));
-            Environment.SetEnvironmentVariable("STUB_SPEAKERS", WriteWav("speakers.in", WaveFormat.CreateIeeeFloatWaveFormat(48000, 2), 1.5, Speakers, Speakers));
-            Record(2000, "-m", "-s", "-b", "32");
+            Environment.SetEnvironmentVariable("STUB_MICROPHONE", WriteWav("mic.in", WaveFormat.CreateIeeeFloatWaveFormat(48000, channels), 1.5, Enumerable.Repeat(Mic, channels).ToArray()));
+            Environment.SetEnvironmentVariable("STUB_SPEAKERS", WriteWav("speakers.in", WaveFormat.CreateIeeeFloatWaveFormat(48000, channels), 1.5, Enumerable.Repeat(Speakers, channels).ToArray()));
+            Record(2000, "-m", "-s", "-b", "32", "-c", channels.ToString());
             AssertBody(Mic + Speakers, Read("Mix.wav", out _));
         }
 

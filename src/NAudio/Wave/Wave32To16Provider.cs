@@ -30,33 +30,34 @@ namespace NAudio.Wave
         /// </summary>
         /// <param name="destBuffer">The destination buffer</param>
         /// <param name="offset">Offset into the destination buffer</param>
-        /// <param name="numBytes">Number of bytes read</param>
-        /// <returns>Count of bytes written (half of numBytes)</returns>
+        /// <param name="numBytes">Number of bytes to write; twice as many source bytes are read</param>
+        /// <returns>Count of bytes written (half of the source bytes read)</returns>
         public int Read(byte[] destBuffer, int offset, int numBytes)
         {
             // Assumes every 4 source bytes hold one float sample, so numBytes should be a multiple
-            // of 4 and the output is numBytes / 2 bytes.
-            var sourceBytes = new byte[numBytes];
-            var bytesRead = sourceProvider.Read(sourceBytes, 0, numBytes);
-            var ret = new byte[numBytes / 2];
+            // of 2 and numBytes * 2 source bytes are read.
+            var sourceBytes = new byte[numBytes * 2];
+            var bytesRead = sourceProvider.Read(sourceBytes, 0, sourceBytes.Length);
+            var ret = new byte[numBytes];
 
             Int16 sample = 0;
             float sample32 = 0;
 
-            // Converts all numBytes even if the source returned fewer, so bytes past bytesRead are
-            // read from the zero-filled array and come out as silence.
-            for (int b = 0, d = 0; b < numBytes; b += 4, d += 2)
+            // Converts all source bytes even if the source returned fewer; bytes past bytesRead are
+            // read from the zero-filled array as silence and are not counted in the result.
+            for (int b = 0, d = 0; b < sourceBytes.Length; b += 4, d += 2)
             {
                 sample32 = BitConverter.ToSingle(sourceBytes, b);
-                // Scales by 32767 so that 1.0 maps to 32767; a value of 0.5 gives 16383.
-                sample = (Int16)(sample32 * 32767);
+                // Scales by volume and 32767 so that 1.0 at full volume maps to 32767; a value of
+                // 0.5 gives 16383.
+                sample = (Int16)(sample32 * volume * 32767);
                 ret[d] = (byte)(sample & 0xFF);
                 // Writes little-endian: low byte first, then the high byte, as WAV PCM stores it.
                 ret[d + 1] = (byte)(sample >> 8 & 0xFF);
             }
-            // The destination needs room for numBytes / 2 bytes from offset.
+            // The destination needs room for numBytes bytes from offset.
             ret.CopyTo(destBuffer, offset);
-            return ret.Length;
+            return bytesRead / 2;
         }
 
         /// <summary>
