@@ -18,16 +18,16 @@ namespace AudioCapture.Tests
         [Theory]
         [InlineData(16)]
         [InlineData(32)]
-        public void Wave32ToFloatProviderWritesFloatTimesVolume(int bits)
+        public void Wave32ToFloatProviderWritesFloatTimesVolumeAtTheOffset(int bits)
         {
             var source = bits == 16
                 ? Source(new WaveFormat(48000, 16, 1), BitConverter.GetBytes((short)16384), BitConverter.GetBytes(short.MinValue))
                 : Source(new WaveFormat(48000, 32, 1), BitConverter.GetBytes(1073741824), BitConverter.GetBytes(int.MinValue));
-            var destination = new byte[8];
+            var destination = new byte[12];
             var provider = new Wave32ToFloatProvider(source) { Volume = 0.5f };
-            Assert.Equal(8, provider.Read(destination, 0, 8));
-            Assert.Equal(0.25f, BitConverter.ToSingle(destination, 0));
-            Assert.Equal(-0.5f, BitConverter.ToSingle(destination, 4));
+            Assert.Equal(8, provider.Read(destination, 4, 8));
+            Assert.Equal(0.25f, BitConverter.ToSingle(destination, 4));
+            Assert.Equal(-0.5f, BitConverter.ToSingle(destination, 8));
         }
 
         private static IWaveProvider Source(WaveFormat format, params byte[][] samples)

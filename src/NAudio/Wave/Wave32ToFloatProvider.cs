@@ -46,7 +46,7 @@ namespace NAudio.Wave
                 // bytes are requested as the caller wants.
                 int numSourceBytes = numBytes / 2;
                 sourceBuffer = BufferHelpers.Ensure(sourceBuffer, numSourceBytes);
-                int sourceBytesRead = sourceProvider.Read(sourceBuffer, offset, numSourceBytes);
+                int sourceBytesRead = sourceProvider.Read(sourceBuffer, 0, numSourceBytes);
                 var sourceProviderBuffer = new WaveBuffer(sourceBuffer);
                 var destinationProviderBuffer = new WaveBuffer(destBuffer);
                 // Sample count comes from bytes actually read, so a short read yields a shorter
@@ -72,13 +72,13 @@ namespace NAudio.Wave
                     Debug.WriteLine("HUE HUE");
                     int numSourceBytes = numBytes;
                     sourceBuffer = BufferHelpers.Ensure(sourceBuffer, numSourceBytes);
-                    int sourceSamples = sourceProvider.Read(sourceBuffer, offset, numSourceBytes) / 4;
+                    int sourceSamples = sourceProvider.Read(sourceBuffer, 0, numSourceBytes) / 4;
                     Debug.WriteLine("HUE HUE " + sourceSamples);
                     var sourceProviderBuffer = new WaveBuffer(sourceBuffer);
                     var destinationProviderBuffer = new WaveBuffer(destBuffer);
                     // Writes one float for each 32-bit sample read.
                     bytesWritten = sourceSamples;
-                    int destOffset = offset;
+                    int destOffset = offset / 4;
 
                     var intBuffer = sourceProviderBuffer.IntBuffer;
                     var floatBuffer = destinationProviderBuffer.FloatBuffer;
