@@ -339,15 +339,15 @@ namespace AudioCapture
                     // 8-channel input and 2 output channels the buffer shrinks to a quarter.
                     var destBuffer = new byte[bytesRead / (resampler.WaveFormat.Channels / OutFormat.Channels)];
                     var destPosition = 0;
-                    var bytesPerSampleBase = resampler.WaveFormat.BitsPerSample / 8;
-                    for (int sourcePosition = 0; sourcePosition < bytesRead; sourcePosition += bytesPerSampleBase * resampler.WaveFormat.Channels)
+                    var bytesPerSample = resampler.WaveFormat.BitsPerSample / 8;
+                    for (int sourcePosition = 0; sourcePosition < bytesRead; sourcePosition += bytesPerSample * resampler.WaveFormat.Channels)
                     {
-                        var sourcePosition1 = 0;
+                        var framePosition = 0;
                         for (int channel = 0; channel < OutFormat.Channels; channel++)
                         {
-                            for (int b = 0; b < bytesPerSampleBase; b++)
+                            for (int b = 0; b < bytesPerSample; b++)
                             {
-                                destBuffer[destPosition++] = buffer[sourcePosition + sourcePosition1++];
+                                destBuffer[destPosition++] = buffer[sourcePosition + framePosition++];
                             }
                         }
                     }
