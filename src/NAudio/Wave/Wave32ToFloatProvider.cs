@@ -39,7 +39,7 @@ namespace NAudio.Wave
         /// <returns>Count of bytes written</returns>
         public int Read(byte[] destBuffer, int offset, int numBytes)
         {
-            int bytesWritten = 0;
+            int samplesWritten = 0;
             if (sourceProvider.WaveFormat.BitsPerSample == 16)
             {
                 // 16-bit source: every 2 source bytes become one 4-byte float, so half as many
@@ -77,7 +77,7 @@ namespace NAudio.Wave
                     var sourceProviderBuffer = new WaveBuffer(sourceBuffer);
                     var destinationProviderBuffer = new WaveBuffer(destBuffer);
                     // Writes one float for each 32-bit sample read.
-                    bytesWritten = sourceSamples;
+                    samplesWritten = sourceSamples;
                     int destOffset = offset / 4;
 
                     var intBuffer = sourceProviderBuffer.IntBuffer;
@@ -86,7 +86,7 @@ namespace NAudio.Wave
                     Debug.WriteLine("Source buffer " + sourceProviderBuffer.IntBuffer.Length);
                     Debug.WriteLine("Dest buffer " + destinationProviderBuffer.FloatBuffer.Length);
 
-                    for (int sample = 0; sample < bytesWritten; sample++)
+                    for (int sample = 0; sample < samplesWritten; sample++)
                     {
                         // Dividing by 2^31 maps the full Int32 range to [-1, 1); Int32.MinValue
                         // gives exactly -1.0.
@@ -94,7 +94,7 @@ namespace NAudio.Wave
                         floatBuffer[destOffset++] = sample32 * volume;
                     }
                 }
-                return bytesWritten * 4;
+                return samplesWritten * 4;
             }
         }
 
