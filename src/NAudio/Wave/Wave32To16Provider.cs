@@ -50,7 +50,7 @@ namespace NAudio.Wave
                 sample32 = BitConverter.ToSingle(sourceBytes, b);
                 // Scales by volume and 32767 so that 1.0 at full volume maps to 32767; a value of
                 // 0.5 gives 16383.
-                sample = (Int16)(sample32 * volume * 32767);
+                sample = (Int16)(sample32 * volume * Int16.MaxValue);
                 ret[d] = (byte)(sample & 0xFF);
                 // Writes little-endian: low byte first, then the high byte, as WAV PCM stores it.
                 ret[d + 1] = (byte)(sample >> 8 & 0xFF);
